@@ -195,15 +195,16 @@ namespace PackageInstallerSupport
                                      ProgressText = obj.Text;
                                      ProgressPercent = obj.Percentage;
                                  });
-                     // Export only starts the task; the handlers are removed in finally as soon as
-                     // it returns, so packages exported or proxy prompts raised after this point
-                     // do not reach these handlers.
+                     // Export only starts the task; the handlers stay attached until it ends.
                      deploymentExport = deployment.Export(outputDir, progress, cancellationToken.Token);
                 }
                 finally
                 {
-                    deployment.ProxyAuthenticationRequired -= proxyAuthHandler;
-                    deployment.PackageExported -= packageExportedHandler;
+                    (deploymentExport ?? Task.CompletedTask).ContinueWith(exportTask =>
+                    {
+                        deployment.ProxyAuthenticationRequired -= proxyAuthHandler;
+                        deployment.PackageExported -= packageExportedHandler;
+                    }, TaskContinuationOptions.ExecuteSynchronously);
                 }
                 return true;
             }

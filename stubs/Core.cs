@@ -15,27 +15,23 @@ namespace NationalInstruments.PackageManagement.Core
         kNIPkgGreaterThanCompareOperator
     }
 
+    // The stand-in keeps no session: packages are looked up in the feed folders when needed.
     public class PackageManager : IDisposable
     {
-        private string m_sessionName;
-
         public PackageManager(object options)
         {
         }
 
         public void InitializeSession(string applicationName, string applicationVersion)
         {
-            m_sessionName = applicationName + "/" + applicationVersion;
         }
 
         public void FinalizeSession()
         {
-            m_sessionName = null;
         }
 
         public void Dispose()
         {
-            FinalizeSession();
         }
 
         public bool CompareVersions(string left, NIPkgCompareOperatorType compareOperator, string right)

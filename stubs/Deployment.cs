@@ -123,13 +123,11 @@ namespace NationalInstruments.PackageManagement.Deployment
         protected DeployableProduct(string name, string description, string version)
         {
             Name = name;
-            Description = description;
             Version = version;
         }
 
         public bool Preselect { get; set; }
         internal string Name { get; }
-        internal string Description { get; }
         internal string Version { get; }
         internal abstract IEnumerable<DeploymentSource> Sources { get; }
     }

@@ -1,6 +1,7 @@
-// Stand-in for the package manager SDK's core (NationalInstruments.PackageManagement.Core): a
-// session, version comparison, package identities and the SDK's exception. No registry serves
-// the real SDK; this one finds packages in the folders that PACKAGE_FEEDS names.
+// Stand-in for the package manager SDK's core (NationalInstruments.PackageManagement.Core): the
+// package manager (no session state), version comparison, package identities and the SDK's
+// exception. No registry serves the real SDK; this one finds packages in the folders that
+// PACKAGE_FEEDS names.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -83,10 +83,10 @@ namespace PackageInstallerSupport
         {
             // FinalizeSession runs on both dispose paths; the package manager itself is disposed
             // only when called from Dispose.
-            m_PackageManager.FinalizeSession();
+            m_PackageManager?.FinalizeSession();
             if (disposing)
             {
-                m_PackageManager.Dispose();
+                m_PackageManager?.Dispose();
                 deployment?.Dispose();
             }
         }
@@ -283,16 +283,15 @@ namespace PackageInstallerSupport
         #region PrivateHelper
 
         /// <summary>
-        /// Records the error text and returns true only for a bare NIPkgException. Cancellation,
-        /// aggregate and other exceptions are recorded but return false, so
-        /// StartPackageInstallerBuild and FinalizePackageInstallerBuild report failure for them.
+        /// Records the error text and returns false, so StartPackageInstallerBuild and
+        /// FinalizePackageInstallerBuild report failure for every exception.
         /// </summary>
         private bool HandleExceptions(Exception e)
         {
             if ( e is NIPkgException)
             {
                 m_ErrorsList.Add(((NIPkgException)e).GetErrorDescription(m_PackageManager, CultureInfo.CurrentUICulture));
-                return true;
+                return false;
             }
             if ( e is OperationCanceledException)
             {
@@ -363,8 +362,8 @@ namespace PackageInstallerSupport
         }
 
         /// <summary>
-        /// The finalizer still calls FinalizeSession on the package manager but skips disposing
-        /// managed objects and restoring the TLS switch.
+        /// The finalizer still calls FinalizeSession on the package manager, when the constructor
+        /// created one, but skips disposing managed objects and restoring the TLS switch.
         /// </summary>
         ~BuildSuite()
         {
@@ -373,7 +372,7 @@ namespace PackageInstallerSupport
 
         protected virtual void Dispose(bool disposing)
         {
-            m_packageManager.FinalizeSession();
+            m_packageManager?.FinalizeSession();
 
             if (disposing)
             {

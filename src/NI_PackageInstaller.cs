@@ -136,8 +136,8 @@ namespace PackageInstallerSupport
 
         private void IncludeCertificatePackage()
         {
-            PackageId mainPackage = new PackageId("ni-certificates", string.Empty, "windows_all");
-            DependentPackages.Add(new AvailablePackageDependenciesSource(mainPackage));
+            PackageId certificatePackage = new PackageId("ni-certificates", string.Empty, "windows_all");
+            DependentPackages.Add(new AvailablePackageDependenciesSource(certificatePackage));
         }
         #endregion Utilities
 
@@ -263,7 +263,7 @@ namespace PackageInstallerSupport
             return true;
         }
 
-        #endregion PppBuild
+        #endregion PackageInstallerBuild
 
         #region Output
 

@@ -59,7 +59,7 @@ namespace PackageInstallerSupport
                 packageInstallerData.productDescription = productDescription;
                 packageInstallerData.productMajorVersion = productMajorVersion;
                 m_PackageManager = new PackageManager(null);
-                m_PackageManager.InitializeSession(GetType().Assembly.GetName().Name.ToString(), GetType().Assembly.GetName().Version.ToString());
+                m_PackageManager.InitializeSession(GetType().Assembly.GetName().Name, GetType().Assembly.GetName().Version.ToString());
 
                 AddInlineDependency(mainPackagePath, includeDependenciesForMain);
                 foreach (String path in nativePackagePaths)
@@ -174,11 +174,10 @@ namespace PackageInstallerSupport
 
                 EventHandler<NationalInstruments.PackageManagement.Deployment.ProxyAuthenticationRequiredEventArgs> proxyAuthHandler = 
                     (sender, e) => {
-                        bool handled = ProxyCredentialsHelper.PromptForCredentials(e.ProxyUrl,
+                        e.Handled = ProxyCredentialsHelper.PromptForCredentials(e.ProxyUrl,
                                 "Package Builder",
                                 CultureInfo.CurrentUICulture,
                                 Process.GetCurrentProcess().MainWindowHandle);
-                        e.Handled = handled;
                     };
 
                 EventHandler<ExportedPackageEventArgs> packageExportedHandler = 
@@ -288,9 +287,9 @@ namespace PackageInstallerSupport
         /// </summary>
         private bool HandleExceptions(Exception e)
         {
-            if ( e is NIPkgException)
+            if ( e is NIPkgException pkgException)
             {
-                m_ErrorsList.Add(((NIPkgException)e).GetErrorDescription(m_PackageManager, CultureInfo.CurrentUICulture));
+                m_ErrorsList.Add(pkgException.GetErrorDescription(m_PackageManager, CultureInfo.CurrentUICulture));
                 return false;
             }
             if ( e is OperationCanceledException)
@@ -298,14 +297,13 @@ namespace PackageInstallerSupport
                 m_ErrorsList.Add("Operation Cancelled");
                 return false;
             }
-            if ( e is AggregateException )
+            if ( e is AggregateException aggregateException )
             {
-                ((AggregateException)e).Flatten().Handle(ex =>
+                aggregateException.Flatten().Handle(ex =>
                 {
-                    if ( ex is NIPkgException )
+                    if ( ex is NIPkgException innerPkgException )
                     {
-                        String errorText = ((NIPkgException) ex).GetErrorDescription(m_PackageManager, CultureInfo.CurrentUICulture);
-                        m_ErrorsList.Add(errorText);
+                        m_ErrorsList.Add(innerPkgException.GetErrorDescription(m_PackageManager, CultureInfo.CurrentUICulture));
                         return true;
                     }
                     else
@@ -347,7 +345,7 @@ namespace PackageInstallerSupport
             {
                 m_cancellationToken = new CancellationTokenSource();
                 m_packageManager = new PackageManager(null);
-                m_packageManager.InitializeSession(GetType().Assembly.GetName().Name.ToString(), GetType().Assembly.GetName().Version.ToString());
+                m_packageManager.InitializeSession(GetType().Assembly.GetName().Name, GetType().Assembly.GetName().Version.ToString());
 
                 // The previous value of the switch is kept so Dispose can restore it; setting it
                 // to false lets the runtime use the system default TLS versions for the store
@@ -440,11 +438,10 @@ namespace PackageInstallerSupport
             EventHandler<NationalInstruments.PackageManagement.Store.ProxyAuthenticationRequiredEventArgs> proxyAuthHandler =
                 (sender, e) =>
                 {
-                    bool handled = ProxyCredentialsHelper.PromptForCredentials(e.ProxyUrl,
+                    e.Handled = ProxyCredentialsHelper.PromptForCredentials(e.ProxyUrl,
                             "LabVIEW",
-                            System.Globalization.CultureInfo.CurrentUICulture,
+                            CultureInfo.CurrentUICulture,
                             Process.GetCurrentProcess().MainWindowHandle);
-                    e.Handled = handled;
                 };
 
             OperatingSystem osInfo = Environment.OSVersion;
@@ -464,7 +461,7 @@ namespace PackageInstallerSupport
 
                     var storeKey = "YOUR_STORE_API_KEY";
                     var serviceDefinitionFactory = new StoreServiceDefinitionFactory(topLevelApplication, storeKey);
-                    await storeApi.InitAsync(serviceDefinitionFactory, System.Globalization.CultureInfo.InvariantCulture);
+                    await storeApi.InitAsync(serviceDefinitionFactory, CultureInfo.InvariantCulture);
                     // Cancellation is checked only between the store calls, not while they run, so
                     // an abort takes effect after the current request returns.
                     cancellationToken.ThrowIfCancellationRequested();
@@ -665,18 +662,17 @@ namespace PackageInstallerSupport
         /// </summary>
         private bool LogException(Exception e)
         {
-            if (e is NIPkgException)
+            if (e is NIPkgException pkgException)
             {
-                m_errorsList.Add(((NIPkgException)e).GetErrorDescription(m_packageManager, CultureInfo.CurrentUICulture));
+                m_errorsList.Add(pkgException.GetErrorDescription(m_packageManager, CultureInfo.CurrentUICulture));
             }
-            else if (e is AggregateException)
+            else if (e is AggregateException aggregateException)
             {
-                foreach (Exception innerException in ((AggregateException)e).Flatten().InnerExceptions)
+                foreach (Exception innerException in aggregateException.Flatten().InnerExceptions)
                 {
-                    if (innerException is NIPkgException)
+                    if (innerException is NIPkgException innerPkgException)
                     {
-                        string errorText = ((NIPkgException)innerException).GetErrorDescription(m_packageManager, CultureInfo.CurrentUICulture);
-                        m_errorsList.Add(errorText);
+                        m_errorsList.Add(innerPkgException.GetErrorDescription(m_packageManager, CultureInfo.CurrentUICulture));
                     }
                     else
                     {
